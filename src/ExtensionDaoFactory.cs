@@ -195,11 +195,10 @@ namespace PELDEBEX.ServerCluster.Extension
 			}
 			if (contactMetas.Count > 0)
 			{
-				// Drops the trailing line break added after the last property; on Windows
-				// AppendLine writes "\r\n", so two properties of 40 characters each give 84
-				// characters and this keeps the first 82. The Count check above guarantees at
-				// least one line, so the length is never below 2.
-				string columns = columnSchema.ToString(0, columnSchema.Length - 2);
+				// Drops the trailing line break added after the last property: AppendLine writes
+				// Environment.NewLine ("\r\n" on Windows, "\n" elsewhere). The Count check above
+				// guarantees at least one line, so the length never goes below zero.
+				string columns = columnSchema.ToString(0, columnSchema.Length - Environment.NewLine.Length);
 				var mapping = mappingResource.Replace("$ClassName$", "ContactExtension").Replace("$Columns$", columns);
 				// Creates the Mapping folder on first use, so that WriteAllText does not fail on a
 				// missing directory. The path is relative to the process's current directory.
@@ -223,7 +222,7 @@ namespace PELDEBEX.ServerCluster.Extension
 			}
 			if (companyMetas.Count > 0)
 			{
-				string columns = columnSchema.ToString(0, columnSchema.Length - 2);
+				string columns = columnSchema.ToString(0, columnSchema.Length - Environment.NewLine.Length);
 				var mapping = mappingResource.Replace("$ClassName$", "CompanyExtension").Replace("$Columns$", columns);
 				string directoryName = Path.GetDirectoryName("Mapping/PELDEBEX.ServerCluster.Extension.Company.hbm.xml");
 				if (!Directory.Exists(directoryName))
@@ -251,7 +250,7 @@ namespace PELDEBEX.ServerCluster.Extension
 				}
 				if (projectMetas.Count > 0)
 				{
-					string columns = columnSchema.ToString(0, columnSchema.Length - 2);
+					string columns = columnSchema.ToString(0, columnSchema.Length - Environment.NewLine.Length);
 					var mapping = mappingResource.Replace("$ClassName$", "ProjectExtension").Replace("$Columns$", columns);
 					string directoryName = Path.GetDirectoryName("Mapping/PELDEBEX.ServerCluster.Extension.Project.hbm.xml");
 					if (!Directory.Exists(directoryName))
@@ -277,7 +276,7 @@ namespace PELDEBEX.ServerCluster.Extension
 				}
 				if (opportunityMetas.Count > 0)
 				{
-					string columns = columnSchema.ToString(0, columnSchema.Length - 2);
+					string columns = columnSchema.ToString(0, columnSchema.Length - Environment.NewLine.Length);
 					var mapping = mappingResource.Replace("$ClassName$", "OpportunityExtension").Replace("$Columns$", columns);
 					string directoryName = Path.GetDirectoryName("Mapping/PELDEBEX.ServerCluster.Extension.Opportunity.hbm.xml");
 					if (!Directory.Exists(directoryName))
@@ -302,7 +301,7 @@ namespace PELDEBEX.ServerCluster.Extension
 				}
 				if (taskMetas.Count > 0)
 				{
-					string columns = columnSchema.ToString(0, columnSchema.Length - 2);
+					string columns = columnSchema.ToString(0, columnSchema.Length - Environment.NewLine.Length);
 					var mapping = mappingResource.Replace("$ClassName$", "TaskExtension").Replace("$Columns$", columns);
 					string directoryName = Path.GetDirectoryName("Mapping/PELDEBEX.ServerCluster.Extension.Task.hbm.xml");
 					if (!Directory.Exists(directoryName))
