@@ -52,6 +52,11 @@ namespace PELDEBEX.ServerCluster.Extension.Tests
             return Directory.GetFiles("Mapping").Select(Path.GetFileName).OrderBy(name => name).ToArray();
         }
 
+        private static IEnumerable<XElement> ContactMappingProperties()
+        {
+            return XDocument.Load(ContactMapping).Descendants().Where(e => e.Name.LocalName == "property");
+        }
+
         [Fact]
         public void FactoryHandsOutTheFiveDaosAndTheMetasOfTheLastUpdate()
         {
@@ -76,7 +81,7 @@ namespace PELDEBEX.ServerCluster.Extension.Tests
             ExtensionDaoFactory.UpdateExtensionSchema(companyMetas);
             var dao = (ContactExtensionDao)ContactDao("Nickname", "Score", "Birthday");
 
-            var properties = XDocument.Load(ContactMapping).Descendants().Where(e => e.Name.LocalName == "property").Select(e => (string)e.Attribute("name"));
+            var properties = ContactMappingProperties().Select(e => (string)e.Attribute("name"));
             Assert.Equal(new[] { "IsRemoved", "Timestamp", "Nickname", "Score", "Birthday" }, properties);
             using (var session = dao.SessionFactory.OpenSession())
             {
@@ -247,8 +252,7 @@ namespace PELDEBEX.ServerCluster.Extension.Tests
         {
             ContactDao("Nickname", "Industry", "Email", "Score");
 
-            var lengths = XDocument.Load(ContactMapping).Descendants().Where(e => e.Name.LocalName == "property")
-                .ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Attribute("length"));
+            var lengths = ContactMappingProperties().ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Attribute("length"));
             Assert.Equal("40", lengths["Nickname"]);
             Assert.Equal("40", lengths["Industry"]);
             Assert.Null(lengths["Email"]);
