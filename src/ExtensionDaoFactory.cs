@@ -232,14 +232,15 @@ namespace PELDEBEX.ServerCluster.Extension
 			else if (updateCompany && File.Exists("Mapping/PELDEBEX.ServerCluster.Extension.Company.hbm.xml"))
 				File.Delete("Mapping/PELDEBEX.ServerCluster.Extension.Company.hbm.xml");
 
-			// This loop reads the static ProjectMetas, not the parameter. When only another entity
-			// is updated, the parameter is an empty list, so nothing is written or deleted and the
-			// existing project mapping file stays on disk. ProjectMetas is null until a project
-			// update has stored a list, and then the whole block is skipped.
+			// The loop and the Count check both read the parameter, so a concurrent update cannot
+			// mix its list into this one. When only another entity is updated, the parameter is an
+			// empty list, so nothing is written or deleted and the existing project mapping file
+			// stays on disk. ProjectMetas is null until a project update has stored a list, and
+			// then the whole block is skipped.
 			if (ProjectMetas != null)
 			{
 				columnSchema = new StringBuilder();
-				foreach (var projectMeta in ProjectMetas)
+				foreach (var projectMeta in projectMetas)
 				{
 					if (projectMeta.DataType == DataType.新增文本 || projectMeta.DataType == DataType.新增多行文本 || projectMeta.DataType == DataType.PickList || projectMeta.DataType == DataType.MultiSelectPickList)
 						columnSchema.AppendFormat(@"<property name=""{0}"" column=""{1}"" type=""{2}"" length=""{3}""/>", projectMeta.Name, projectMeta.ColumnName,
@@ -260,12 +261,12 @@ namespace PELDEBEX.ServerCluster.Extension
 				else if (updateProject && File.Exists("Mapping/PELDEBEX.ServerCluster.Extension.Project.hbm.xml"))
 					File.Delete("Mapping/PELDEBEX.ServerCluster.Extension.Project.hbm.xml");
 			}
-			// Same rule as the project block: the static list drives the loop, the parameter's
-			// Count decides whether to write, and the flag decides whether to delete.
+			// Same rule as the project block: the parameter drives the loop and its Count decides
+			// whether to write, and the flag decides whether to delete.
 			if (OpportunityMetas != null)
 			{
 				columnSchema = new StringBuilder();
-				foreach (var opportunityMeta in OpportunityMetas)
+				foreach (var opportunityMeta in opportunityMetas)
 				{
 					if (opportunityMeta.DataType == DataType.新增文本 || opportunityMeta.DataType == DataType.新增多行文本 || opportunityMeta.DataType == DataType.PickList || opportunityMeta.DataType == DataType.MultiSelectPickList)
 						columnSchema.AppendFormat(@"<property name=""{0}"" column=""{1}"" type=""{2}"" length=""{3}""/>", opportunityMeta.Name, opportunityMeta.ColumnName,
@@ -290,7 +291,7 @@ namespace PELDEBEX.ServerCluster.Extension
 			if (TaskMetas != null)
 			{
 				columnSchema = new StringBuilder();
-				foreach (var taskMeta in TaskMetas)
+				foreach (var taskMeta in taskMetas)
 				{
 					if (taskMeta.DataType == DataType.新增文本 || taskMeta.DataType == DataType.新增多行文本 || taskMeta.DataType == DataType.PickList || taskMeta.DataType == DataType.MultiSelectPickList)
 						columnSchema.AppendFormat(@"<property name=""{0}"" column=""{1}"" type=""{2}"" length=""{3}""/>", taskMeta.Name, taskMeta.ColumnName, GetMappingType(taskMeta.DataType),
@@ -362,12 +363,16 @@ namespace PELDEBEX.ServerCluster.Extension
 				sqlObjectFile = sqlObjectFile.Replace("$SqlFilePath$", string.Empty);
 				File.WriteAllText(ExtensionDaoFilePath, sqlObjectFile);
 			}
-			// Replaces the container so that later DAO lookups see the new mapping files. The
-			// Context getter reads the field without this lock, so a thread may still receive the
-			// previous container until the assignment completes.
+			// Replaces the container so that later DAO lookups see the new mapping files, then
+			// disposes the previous one, which closes its session factory. The Context getter reads
+			// the field without this lock, so a thread may still receive the previous container
+			// until the assignment completes.
 			lock (SynObj)
 			{
+				var previous = _applicationContext as IDisposable;
 				_applicationContext = new XmlApplicationContext(ExtensionDaoFilePath);
+				if (previous != null)
+					previous.Dispose();
 			}
 		}
 

@@ -2,7 +2,8 @@
 // is served here. XmlApplicationContext reads a Spring objects file: each object's type by its
 // assembly-qualified name and its properties by value, ref, list of values and dictionary of
 // entries, one instance per id, all made when the context is built; a factory object hands out
-// its product instead of itself. The Transaction attribute is only a marker here.
+// its product instead of itself; disposing the context disposes the objects it made. The
+// Transaction attribute is only a marker here.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -29,7 +30,7 @@ namespace Spring.Context
 
 namespace Spring.Context.Support
 {
-    public class XmlApplicationContext : IApplicationContext
+    public class XmlApplicationContext : IApplicationContext, IDisposable
     {
         private static readonly XNamespace Ns = "http://www.springframework.net";
         private readonly Dictionary<string, XElement> _definitions = new Dictionary<string, XElement>();
@@ -59,6 +60,12 @@ namespace Spring.Context.Support
             }
             var factoryObject = instance as IFactoryObject;
             return factoryObject != null ? factoryObject.GetObject() : instance;
+        }
+
+        public void Dispose()
+        {
+            foreach (var disposable in _objects.Values.OfType<IDisposable>())
+                disposable.Dispose();
         }
 
         private object GetValue(XElement property, Type type)

@@ -2,6 +2,8 @@
 // library and its Spring objects file call: no Spring package is served here. NHibernate does
 // the work: the session factory is built from the config files, the properties and the mapping
 // files that the objects file gives; "file://" paths are relative to the current directory.
+// Disposing it closes the session factory.
+using System;
 using System.Collections.Generic;
 using NHibernate;
 using NHibernate.Cfg;
@@ -9,7 +11,7 @@ using Spring.Objects.Factory;
 
 namespace Spring.Data.NHibernate
 {
-    public class LocalSessionFactoryObject : IFactoryObject
+    public class LocalSessionFactoryObject : IFactoryObject, IDisposable
     {
         private ISessionFactory _sessionFactory;
 
@@ -32,6 +34,12 @@ namespace Spring.Data.NHibernate
                 _sessionFactory = configuration.BuildSessionFactory();
             }
             return _sessionFactory;
+        }
+
+        public void Dispose()
+        {
+            if (_sessionFactory != null)
+                _sessionFactory.Close();
         }
 
         private static string LocalPath(string path)

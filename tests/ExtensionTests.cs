@@ -93,6 +93,7 @@ namespace PELDEBEX.ServerCluster.Extension.Tests
             Assert.Contains("PELDEBEX.ServerCluster.Extension.Company.hbm.xml", MappingFiles());
 
             ExtensionDaoFactory.UpdateExtensionSchema(new List<ContactMeta>());
+            Assert.True(dao.SessionFactory.IsClosed);
             Assert.False(File.Exists(ContactMapping));
             Assert.Contains("PELDEBEX.ServerCluster.Extension.Company.hbm.xml", MappingFiles());
         }
