@@ -261,8 +261,8 @@ namespace PELDEBEX.ServerCluster.Extension
 				else if (updateProject && File.Exists("Mapping/PELDEBEX.ServerCluster.Extension.Project.hbm.xml"))
 					File.Delete("Mapping/PELDEBEX.ServerCluster.Extension.Project.hbm.xml");
 			}
-			// Same rule as the project block: the parameter drives the loop and its Count decides
-			// whether to write, and the flag decides whether to delete.
+			// Same rule as the project block: the parameter drives the loop, the parameter's
+			// Count decides whether to write, and the flag decides whether to delete.
 			if (OpportunityMetas != null)
 			{
 				columnSchema = new StringBuilder();
