@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PELDEBEX.ServerCluster.Extension;
 using PELDEBEX.ServerCluster.MetaData;
 using Spring.Context;
 using Spring.Context.Support;

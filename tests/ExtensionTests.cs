@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using PELDEBEX.ServerCluster.Extension;
 using PELDEBEX.ServerCluster.MetaData;
 using Spring.Context;
 using Spring.Context.Support;
