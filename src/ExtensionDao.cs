@@ -308,11 +308,11 @@ namespace PELDEBEX.ServerCluster.Extension
             return objectExtension;
         }
 
-        private bool IsEntity(string o)
+        private bool IsEntity(string objectName)
         {
             // Reads the session factory's class metadata on every call, so a schema update is seen
             // by later calls.
-            return SessionFactory.GetAllClassMetadata().ContainsKey(o);
+            return SessionFactory.GetAllClassMetadata().ContainsKey(objectName);
         }
 
         private static string GetObjectName()
